@@ -129,7 +129,6 @@ namespace DilbertWebpart
                 l = l + "</style>";
                 l = l + "<div id='dailyDilbertContainer'><iframe id='dilbertFrame' height='1000px' scrolling='no' src='http://dilbert.com/fast' width='1000px'></iframe></div>";
 
-                l = l + "</div>";
                 if (_CenterImage)
                 {
                     l = l + "</div>";
@@ -155,7 +154,7 @@ namespace DilbertWebpart
 
                 if (trace)
                 {
-                    trc = trc + "<li>Cached Image=" + cachedImage;
+                    trc = trc + "<li>Cached Image=" + HttpUtility.HtmlEncode(cachedImage);
                 }
 
 
@@ -201,7 +200,7 @@ namespace DilbertWebpart
                             }
 
                             if (useF)
-                                ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls;
+                                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                             ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => { return sslPolicyErrors == SslPolicyErrors.None; };
                         }
 
@@ -249,7 +248,7 @@ namespace DilbertWebpart
 
                     if (trace2)
                     {
-                        l = l + "<textarea rows=8 cols=72>" + im.Replace("</textarea>", "") + "</textarea>";
+                        l = l + "<textarea rows=8 cols=72>" + HttpUtility.HtmlEncode(im) + "</textarea>";
                     }
 
                     int p = im.IndexOf("//assets.");
@@ -273,7 +272,7 @@ namespace DilbertWebpart
                             }
                             if (trace)
                             {
-                                trc = trc + "<li>img=" + cachedImage;
+                                trc = trc + "<li>img=" + HttpUtility.HtmlEncode(cachedImage);
                             }
                             if (_UseSSL)
                             {
@@ -288,6 +287,7 @@ namespace DilbertWebpart
                                     {
                                         myImage.Save(myPath + "\\" + imgName, System.Drawing.Imaging.ImageFormat.Gif);
                                     });
+                                    oResp.Close();
                                     cachedImage = "/_layouts/" + imgName;
                                 }
                                 catch (Exception ex)
@@ -338,7 +338,7 @@ namespace DilbertWebpart
                         qsVersion = "?version=" + span.TotalDays;
                     }
 
-                    l = l + "<img class= AEDBimage src='" + cachedImage + qsVersion +
+                    l = l + "<img class= AEDBimage src='" + HttpUtility.HtmlEncode(cachedImage + qsVersion) +
                         "' border=0 alt='Daily Dilbert Comic Strip' width=" + imgWidth + " />";
                 }
                 if (_CenterImage)
