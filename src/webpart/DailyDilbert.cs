@@ -67,7 +67,7 @@ namespace DilbertWebpart
 
             string imgWidth = "560";
 
-            bool useF = false;
+            bool useTls = false;
 
             char[] spliter = { '|' };
 
@@ -94,7 +94,7 @@ namespace DilbertWebpart
                         css = val;
                         break;
                     case "tls":
-                        useF = val == "1";
+                        useTls = val == "1";
                         break;
                     case "trace":
                         trace = val == "1";
@@ -192,14 +192,14 @@ namespace DilbertWebpart
                     }
                     try
                     {
-                        if (useF)
+                        if (useTls)
                         {
                             if (trace)
                             {
                                 trc = trc + "<li>Certificate callback..";
                             }
 
-                            if (useF)
+                            if (useTls)
                                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                             ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => { return sslPolicyErrors == SslPolicyErrors.None; };
                         }
