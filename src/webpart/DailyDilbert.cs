@@ -199,8 +199,7 @@ namespace DilbertWebpart
                                 trc = trc + "<li>Certificate callback..";
                             }
 
-                            if (useTls)
-                                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+                            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                             ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => { return sslPolicyErrors == SslPolicyErrors.None; };
                         }
 
